@@ -1,7 +1,7 @@
 namespace Almetia.Launcher.Core;
 
 /// <summary>
-/// Thrown by <see cref="UpdateEngine"/> when an update fails. Carries the
+/// Thrown by <see cref="Updater"/> when an update fails. Carries the
 /// <see cref="Failure">failure kind</see> alongside <see cref="Exception.Message"/> so a host
 /// can report it distinctly without pattern-matching on exception types.
 /// </summary>

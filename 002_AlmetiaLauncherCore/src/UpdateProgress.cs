@@ -1,7 +1,7 @@
 namespace Almetia.Launcher.Core;
 
 /// <summary>
-/// A progress report from <see cref="UpdateEngine.ApplyAsync"/>.
+/// A progress report from <see cref="Updater.ApplyAsync"/>.
 /// </summary>
 public abstract record UpdateProgress
 {

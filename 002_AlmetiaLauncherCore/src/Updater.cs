@@ -13,12 +13,6 @@ public enum UpdateFailure
     Disk,
 }
 
-/// <summary>Eccezione controllata: il messaggio è pronto per l'utente.</summary>
-public sealed class UpdateException(UpdateFailure failure, string message, Exception? inner) : Exception(message, inner)
-{
-    public UpdateFailure Failure { get; } = failure;
-}
-
 /// <summary>Aggiorna il gioco all'ultimo manifest firmato pubblicato sul server degli aggiornamenti.</summary>
 public sealed class Updater
 {
