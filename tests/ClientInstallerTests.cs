@@ -7,9 +7,6 @@ namespace Almetia.Tests;
 
 public class ClientInstallerTests
 {
-    private static readonly string Key = NewPrivateKey();
-    private static readonly string PublicKey = PatchSignature.PublicFromPrivate(Key);
-
     /// <summary>client.zip with its files under Game/, and client/client.txt and client.sig naming it.</summary>
     private static byte[] PublishClient(Server server, string? sha = null, long installed = 1000, string zipName = "client.zip", string? key = null,
         params string[] names)

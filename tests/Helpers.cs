@@ -9,6 +9,10 @@ namespace Almetia.Tests;
 
 internal static class Helpers
 {
+    /// <summary>The publishing key pair the launcher tests share.</summary>
+    public static readonly string Key = NewPrivateKey();
+    public static readonly string PublicKey = PatchSignature.PublicFromPrivate(Key);
+
     public static string NewPrivateKey()
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);

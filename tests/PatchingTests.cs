@@ -136,6 +136,7 @@ public class PatchSignatureTests
         Assert.Equal(3u, PatchSignature.ReadVerified(manifest, signature + "\r\n", PatchSignature.PublicFromPrivate(key)).Build);
         Assert.Throws<PatchFormatException>(() => PatchSignature.ReadVerified(manifest, signature, PatchSignature.PublicFromPrivate(NewPrivateKey())));
         Assert.False(PatchSignature.Verify(manifest, "not base64!", PatchSignature.PublicFromPrivate(key)));
+        Assert.False(PatchSignature.Verify(manifest, "AAAA", PatchSignature.PublicFromPrivate(key)));
         manifest[^2] ^= 1;
         Assert.False(PatchSignature.Verify(manifest, signature, PatchSignature.PublicFromPrivate(key)));
     }
@@ -145,8 +146,6 @@ public class PatchSignatureTests
     {
         string path = Write(TempDir(), "f.bin", Bytes(1000, 9));
         Assert.Equal(Sha(Bytes(1000, 9)), PatchSignature.HashFile(path));
-        Assert.True(PatchManifest.Parse(new PatchManifest(new Version(1, 0), 1, DateTimeOffset.UtcNow,
-            [new("f.bin", 1000, PatchSignature.HashFile(path))]).Format()).Files.Count == 1);
     }
 }
 

@@ -7,9 +7,6 @@ namespace Almetia.Tests;
 
 public class UpdaterTests
 {
-    private static readonly string Key = NewPrivateKey();
-    private static readonly string PublicKey = PatchSignature.PublicFromPrivate(Key);
-
     private static readonly Dictionary<string, byte[]> Version1 = new()
     {
         ["Game_Data/a.bin"] = Bytes(100_000, 1),
