@@ -43,12 +43,13 @@ Console.WriteLine($"manifest {manifest.Version} build {manifest.Build}: {manifes
 string zip = Path.Combine(server, "client.zip");
 File.Delete(zip);
 ZipFile.CreateFromDirectory(game, zip, CompressionLevel.Optimal, includeBaseDirectory: true);
+long zipSize = new FileInfo(zip).Length;
 byte[] client = PatchSignature.Utf8NoBom(
-    $"ALMETIA-CLIENT 1\nurl\t{baseUrl}/client.zip\nsize\t{new FileInfo(zip).Length}\nsha256\t{PatchSignature.HashFile(zip)}\ninstalled\t{manifest.TotalSize}\n");
+    $"ALMETIA-CLIENT 1\nurl\t{baseUrl}/client.zip\nsize\t{zipSize}\nsha256\t{PatchSignature.HashFile(zip)}\ninstalled\t{manifest.TotalSize}\n");
 Directory.CreateDirectory(Path.Combine(server, "client"));
 File.WriteAllBytes(Path.Combine(server, "client", "client.txt"), client);
 File.WriteAllBytes(Path.Combine(server, "client", "client.sig"), PatchSignature.Utf8NoBom(PatchSignature.Sign(client, privatePem)));
-Console.WriteLine($"client.zip: {new FileInfo(zip).Length} bytes");
+Console.WriteLine($"client.zip: {zipSize} bytes");
 
 string publicPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[2]))!, "public.pem");
 File.WriteAllText(publicPath, publicPem);
