@@ -115,22 +115,23 @@ public sealed class Updater
         {
             // The .part files for every download are kept in this folder.
             Directory.CreateDirectory(Path.Combine(StatePath, "scaricamenti"));
-            // Both counts are in bytes. done includes resumed bytes and goes back down when a
-            // resume is thrown away.
-            long done = 0, total = plan.DownloadSize;
+            // All counts are in bytes. done includes resumed bytes and goes back down when a
+            // resume is thrown away; fetched counts only the bytes received in this session.
+            long done = 0, fetched = 0, total = plan.DownloadSize;
             var watch = Stopwatch.StartNew();
             for (int i = 0; i < plan.Download.Count; i++)
             {
                 var entry = plan.Download[i];
                 // Copy the counter so the callback reports the number of this entry.
                 int index = i;
-                await DownloadAsync(entry, bytes =>
+                await DownloadAsync(entry, (bytes, received) =>
                 {
                     done += bytes;
+                    fetched += received;
                     // The 0.2 s floor keeps the first rates sane. For example, 1 MB after 0.05 s
                     // is reported as 5 MB/s, not 20 MB/s.
                     double seconds = Math.Max(0.2, watch.Elapsed.TotalSeconds);
-                    progress?.Report(new UpdateProgress.Downloading(done, total, index + 1, plan.Download.Count, entry.Path, done / seconds));
+                    progress?.Report(new UpdateProgress.Downloading(done, total, index + 1, plan.Download.Count, entry.Path, fetched / seconds));
                 }, ct).ConfigureAwait(false);
             }
 
@@ -170,7 +171,7 @@ public sealed class Updater
         catch (Exception ex) when (ex is PatchFormatException or IOException) { return null; }
     }
 
-    private async Task DownloadAsync(PatchEntry entry, Action<long> advanced, CancellationToken ct)
+    private async Task DownloadAsync(PatchEntry entry, Action<long, long> advanced, CancellationToken ct)
     {
         string final = PatchPaths.Resolve(_gameRoot, entry.Path);
         // The file is named after its hash, so an interrupted download resumes in a later session.
@@ -178,8 +179,8 @@ public sealed class Updater
         long have = File.Exists(part) ? new FileInfo(part).Length : 0;
         // A .part longer than the entry cannot be valid, so it is discarded.
         if (have > entry.Size) { File.Delete(part); have = 0; }
-        // Resumed bytes count towards progress from the start.
-        if (have > 0) advanced(have);
+        // Resumed bytes count towards progress from the start, but not towards the rate.
+        if (have > 0) advanced(have, 0);
 
         // A .part that is already complete skips the request and goes straight to verification.
         if (have < entry.Size)
@@ -194,7 +195,7 @@ public sealed class Updater
             if (have > 0 && response.StatusCode != HttpStatusCode.PartialContent)
             {
                 // Take back the resumed bytes that were already added to progress.
-                advanced(-have);
+                advanced(-have, 0);
                 have = 0;
             }
 
@@ -212,7 +213,7 @@ public sealed class Updater
                     throw new UpdateException(UpdateFailure.Network, $"{entry.Path}: il server ha mandato più byte del previsto", null);
                 await output.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
                 have += read;
-                advanced(read);
+                advanced(read, read);
 
                 sinceTick += read;
                 if (BytesPerSecondLimit is { } limit and > 0)
