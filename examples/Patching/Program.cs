@@ -21,8 +21,10 @@ foreach (string data in Directory.EnumerateDirectories(game, "*_Data"))
     string sig = Path.Combine(content, ContentSignature.SignatureFileName);
     if (!File.Exists(sig) || !PatchSignature.Verify(File.ReadAllBytes(list), File.ReadAllText(sig), publicPem))
         Console.WriteLine($"signed {content}: {ContentSignature.SignFolder(content, privatePem)}");
-    Console.WriteLine($"build checks: {ContentSignature.VerifyBuild(game, publicPem)}");
 }
+// VerifyBuild finds the one content.list among all the *_Data folders itself, so it runs once.
+if (ContentSignature.VerifyBuild(game, publicPem) is { } checks)
+    Console.WriteLine($"build checks: {checks}");
 
 var entries = new List<PatchEntry>();
 foreach (string file in Directory.EnumerateFiles(game, "*", SearchOption.AllDirectories))
@@ -45,7 +47,7 @@ File.Delete(zip);
 ZipFile.CreateFromDirectory(game, zip, CompressionLevel.Optimal, includeBaseDirectory: true);
 long zipSize = new FileInfo(zip).Length;
 byte[] client = PatchSignature.Utf8NoBom(
-    $"ALMETIA-CLIENT 1\nurl\t{baseUrl}/client.zip\nsize\t{zipSize}\nsha256\t{PatchSignature.HashFile(zip)}\ninstalled\t{manifest.TotalSize}\n");
+    $"{ClientPackage.Header}\nurl\t{baseUrl}/client.zip\nsize\t{zipSize}\nsha256\t{PatchSignature.HashFile(zip)}\ninstalled\t{manifest.TotalSize}\n");
 Directory.CreateDirectory(Path.Combine(server, "client"));
 File.WriteAllBytes(Path.Combine(server, "client", "client.txt"), client);
 File.WriteAllBytes(Path.Combine(server, "client", "client.sig"), PatchSignature.Utf8NoBom(PatchSignature.Sign(client, privatePem)));
