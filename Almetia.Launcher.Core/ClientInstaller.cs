@@ -266,7 +266,7 @@ public sealed class ClientInstaller
     /// The topmost folder the entries of the archive share, as the patching library finds it.
     /// </summary>
     internal static string CommonTopFolder(IEnumerable<string> paths)
-        => Ralnoria.Patching.ClientZip.TopFolder(paths);
+        => ClientZip.TopFolder(paths);
 
     /// <summary>
     /// Cloud storage may serve a warning page at its link instead of the file, for big files or when

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Text.Json.Serialization;
 
 namespace Almetia.Launcher.Core;
@@ -10,8 +11,8 @@ public readonly record struct DisplayResolution(int Width, int Height)
     /// The invariant culture keeps digits unlocalised in the picker.
     /// </summary>
     public override string ToString()
-        => Width.ToString(System.Globalization.CultureInfo.InvariantCulture) + " × "
-           + Height.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        => Width.ToString(CultureInfo.InvariantCulture) + " × "
+           + Height.ToString(CultureInfo.InvariantCulture);
 }
 
 /// <summary>
@@ -122,8 +123,8 @@ public static class GameDisplay
     public static IReadOnlyList<string> Arguments(DisplayChoice choice, int monitorCount)
     {
         ArgumentNullException.ThrowIfNull(choice);
-        var width = choice.Width.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        var height = choice.Height.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        var width = choice.Width.ToString(CultureInfo.InvariantCulture);
+        var height = choice.Height.ToString(CultureInfo.InvariantCulture);
         // Every mode other than Fullscreen and Windowed takes the borderless arm, which passes no
         // size.
         var arguments = choice.Mode switch
@@ -141,7 +142,7 @@ public static class GameDisplay
         };
         // The monitor is named only when there is more than one to choose from.
         if (monitorCount > 1)
-            arguments.AddRange(["-monitor", choice.Monitor.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+            arguments.AddRange(["-monitor", choice.Monitor.ToString(CultureInfo.InvariantCulture)]);
         return arguments;
     }
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text;
 using Ralnoria.Patching;
 
 namespace Almetia.Launcher.Core;
@@ -62,7 +63,7 @@ public sealed class Updater
         // The manifest is capped at 64 MiB and the signature at 1 KiB. The signature is read as
         // ASCII text.
         byte[] manifestBytes = await GetBytesAsync("manifest.txt", 64 * 1024 * 1024, ct).ConfigureAwait(false);
-        string signature = System.Text.Encoding.ASCII.GetString(
+        string signature = Encoding.ASCII.GetString(
             await GetBytesAsync("manifest.sig", 1024, ct).ConfigureAwait(false));
 
         PatchManifest target;

@@ -257,8 +257,8 @@ public static class ContentSignature
         if (blocksToRead > 0)
             throw new PatchFormatException($"{ListFileName}: mancano {blocksToRead} righe block dell'ultimo bundle");
         // Every valid list must include content.index among its bundles.
-        if (!bundleNames.Contains(ContentSignature.IndexFileName))
-            throw new PatchFormatException($"{ListFileName}: manca la riga bundle di {ContentSignature.IndexFileName}");
+        if (!bundleNames.Contains(IndexFileName))
+            throw new PatchFormatException($"{ListFileName}: manca la riga bundle di {IndexFileName}");
         return (bundles, files);
     }
 

@@ -91,7 +91,7 @@ public sealed class PatchManifest
             throw new PatchFormatException("manifest troppo grande");
         string text;
         try { text = new UTF8Encoding(false, true).GetString(data); }
-        catch (System.Text.DecoderFallbackException) { throw new PatchFormatException("manifest non in UTF-8"); }
+        catch (DecoderFallbackException) { throw new PatchFormatException("manifest non in UTF-8"); }
 
         // l'ultima riga deve finire con '\n'
         if (!text.EndsWith('\n'))
