@@ -54,7 +54,7 @@ public sealed class ClientInstaller
     private const string PackageSignatureFile = "client/client.sig";
 
     /// <summary>Folder beside the launcher that holds the partial archive.</summary>
-    public static string StatePath(string folder) => Path.Combine(folder, ".almetia");
+    public static string StatePath(string folder) => Path.Combine(folder, Updater.StateFolder);
 
     /// <summary>The partial archive being downloaded.</summary>
     public static string PartPath(string folder) => Path.Combine(StatePath(folder), DownloadName + ".part");
@@ -233,7 +233,7 @@ public sealed class ClientInstaller
                     if (!PatchPaths.IsValid(relative))
                         throw new InstallException(InstallFailure.Disk, "the zip holds a path that is not allowed: " + entry.FullName);
                     // The launcher's own folder, .almetia, never comes with a signed client package.
-                    if (relative.StartsWith(".almetia/", StringComparison.OrdinalIgnoreCase))
+                    if (relative.StartsWith(Updater.StateFolder + "/", StringComparison.OrdinalIgnoreCase))
                         throw new InstallException(InstallFailure.Disk, "the zip holds files of the launcher's folder: " + entry.FullName);
                     planned.Add((entry, PatchPaths.Resolve(folder, relative)));
                 }

@@ -62,7 +62,7 @@ public sealed class Updater
         progress?.Report(new UpdateProgress.Connecting());
         // The manifest is capped at 64 MiB and the signature at 1 KiB. The signature is read as
         // ASCII text.
-        byte[] manifestBytes = await GetBytesAsync("manifest.txt", 64 * 1024 * 1024, ct).ConfigureAwait(false);
+        byte[] manifestBytes = await GetBytesAsync("manifest.txt", PatchManifest.MaxManifestBytes, ct).ConfigureAwait(false);
         string signature = Encoding.ASCII.GetString(
             await GetBytesAsync("manifest.sig", 1024, ct).ConfigureAwait(false));
 

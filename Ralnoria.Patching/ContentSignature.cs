@@ -239,8 +239,8 @@ public static class ContentSignature
                         throw Bad(lineNumber, "percorso non ammesso '" + Shorten(fields[1]) + "' (relativo a Almetia_Data, con '/', senza '..')");
                     // File paths are relative to the folder above Content, so the list and
                     // signature appear as "Content/…"; the comparison ignores case.
-                    if (string.Equals(fields[1], "Content/" + ListFileName, StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(fields[1], "Content/" + SignatureFileName, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(fields[1], FolderName + "/" + ListFileName, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(fields[1], FolderName + "/" + SignatureFileName, StringComparison.OrdinalIgnoreCase))
                         throw Bad(lineNumber, fields[1] + " non può essere elencato in sé stesso");
                     if (!filePaths.Add(fields[1])) throw Bad(lineNumber, "file ripetuto " + fields[1]);
                     long fileSize = Size(fields[2], lineNumber);
