@@ -11,7 +11,7 @@ namespace Almetia.Launcher.Core;
 /// <param name="ManifestBytes">
 /// The exact manifest bytes the signature was verified over.
 /// </param>
-/// <param name="Signature">The raw <c>manifest.json.sig</c> text.</param>
+/// <param name="Signature">The raw <c>manifest.sig</c> text.</param>
 public sealed record UpdateCheck(
     PatchManifest Target,
     PatchPlan Plan,
