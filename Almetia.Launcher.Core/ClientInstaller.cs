@@ -67,10 +67,10 @@ public sealed class ClientInstaller
         // Both files are read whole before the size is checked, so these ceilings only bound what
         // is accepted: 8 KiB for the package and 1 KiB for the signature.
         var data = await GetSmallAsync(PackageFile, 8 * 1024, ct).ConfigureAwait(false);
-        var text = Encoding.ASCII.GetString(await GetSmallAsync(PackageSignatureFile, 1024, ct).ConfigureAwait(false));
+        var signature = Encoding.ASCII.GetString(await GetSmallAsync(PackageSignatureFile, 1024, ct).ConfigureAwait(false));
         try
         {
-            return ClientPackage.ReadVerified(data, text, _publicKeyPem);
+            return ClientPackage.ReadVerified(data, signature, _publicKeyPem);
         }
         catch (PatchFormatException ex)
         {

@@ -109,8 +109,6 @@ public sealed class Updater
         ArgumentNullException.ThrowIfNull(check);
         var target = check.Target;
         var plan = check.Plan;
-        var manifestBytes = check.ManifestBytes;
-        var signature = check.Signature;
 
         try
         {
@@ -143,8 +141,8 @@ public sealed class Updater
 
             // Solo adesso il gioco corrisponde al patch e solo adesso il nuovo manifest va scritto
             // al posto del vecchio.
-            File.WriteAllBytes(Path.Combine(StatePath, InstalledManifest), manifestBytes);
-            File.WriteAllText(Path.Combine(StatePath, InstalledSignature), signature);
+            File.WriteAllBytes(Path.Combine(StatePath, InstalledManifest), check.ManifestBytes);
+            File.WriteAllText(Path.Combine(StatePath, InstalledSignature), check.Signature);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
